@@ -318,7 +318,8 @@ namespace ZenneZa
                             if (DiscoveryChanged != null)
                             {
                                 object[] args = { this, bt.DevName, bt.DevAddress };
-                                DelegateInvoke(DiscoveryChanged, args);
+                                if (!DelegateInvoke(DiscoveryChanged, args))
+                                    DiscoveryChanged(this, bt.DevName, bt.DevAddress);
                             }
                         }
                         break;
@@ -420,7 +421,8 @@ namespace ZenneZa
                 if (EventChanged != null)
                 {
                     object[] args = { this, bt.Event, bt.Status };
-                    DelegateInvoke(EventChanged, args);
+                    if (!DelegateInvoke(EventChanged, args))
+                        EventChanged(this, bt.Event, bt.Status);
                 }
             }
         }

@@ -32,7 +32,7 @@ namespace ZenneZa
             List<string> ListPorts = new List<string>();
             uint HKEY_LOCAL_MACHINE = 0x80000002;
             int hKey = -1;
-            int retval = 0;
+            int retval = -1;
             try
             {
                 retval = RegOpenKey(HKEY_LOCAL_MACHINE, "Hardware\\DEVICEMAP\\SERIALCOMM"

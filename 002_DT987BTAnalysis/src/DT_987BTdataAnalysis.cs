@@ -142,12 +142,12 @@ namespace DT_987BTAnalysis
                     {
                         byte[] data2 = new byte[Count];
                         buffer.CopyTo(4, data2, 0, data2.Length);
-                        // The whole buffer is cleared, so any bytes after this frame are lost with
-                        // it. Only one frame is handled per call.
-                        buffer.Clear();
+                        // Only this frame is removed; the bytes after it are processed next.
+                        buffer.RemoveRange(0, Count + 5);
                         DT_987Data s = new DT_987Data(data2);
                         if (DataChange != null)
                             DataChange(s);
+                        ProcessData();
                     }
                     else
                     {
