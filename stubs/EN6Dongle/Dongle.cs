@@ -26,11 +26,17 @@ namespace EN6Dongle
         static extern int unlockpt(int fd);
         [DllImport("libc")]
         static extern IntPtr ptsname(int fd);
+        [DllImport("libc")]
+        static extern int ioctl(int fd, ulong request, out int count);
 
         /// <summary>
         /// open flags O_RDWR | O_NOCTTY (the same on x86 and Arm Linux)
         /// </summary>
         const int OpenFlags = 0x0002 | 0x0100;
+        /// <summary>
+        /// ioctl request for the bytes waiting to be read (the same on x86 and Arm Linux)
+        /// </summary>
+        const ulong FIONREAD = 0x541B;
         /// <summary>
         /// The meter's address as BlueTooth shows it, and the value handle of its notifications,
         /// whose configuration descriptor is the handle after it.
@@ -147,7 +153,8 @@ namespace EN6Dongle
         }
 
         /// <summary>
-        /// Writes one event at a time, about 50 ms apart, as BlueTooth parses each read as one frame.
+        /// Writes one event at a time, about 50 ms apart and once the one before is read (for at
+        /// most a second), as BlueTooth parses each read as one frame.
         /// </summary>
         private void Write()
         {
@@ -156,6 +163,12 @@ namespace EN6Dongle
                 foreach (byte[] frame in events.GetConsumingEnumerable())
                 {
                     master.Write(frame, 0, frame.Length);
+                    int unread = frame.Length;
+                    for (int waited = 0; unread > 0 && waited < 1000; waited += 10)
+                    {
+                        Thread.Sleep(10);
+                        ioctl((int)device.DangerousGetHandle(), FIONREAD, out unread);
+                    }
                     Thread.Sleep(50);
                 }
             }
@@ -255,7 +268,8 @@ namespace EN6Dongle
         {
             lock (events)
             {
-                if (!linked || !notify)
+                // A meter whose notifications are not read yet sends no more of them.
+                if (!linked || !notify || events.Count > 0)
                     return;
                 byte[] frame = Meter.Frame();
                 List<byte> data = new List<byte> { 0x00, 0x00, (byte)(frame.Length + 2), (byte)NotifyHandle, NotifyHandle >> 8 };
