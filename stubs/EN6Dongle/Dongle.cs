@@ -51,6 +51,7 @@ namespace EN6Dongle
         private readonly string path;
         private readonly ushort writeHandle;
         private readonly byte[] meterAddress;
+        private readonly Meter meter;
         private readonly FileStream master;
         private readonly SafeFileHandle device;
         private readonly BlockingCollection<byte[]> events = new BlockingCollection<byte[]>();
@@ -69,7 +70,7 @@ namespace EN6Dongle
         {
             this.path = path;
             this.writeHandle = writeHandle;
-            Meter = new Meter(reading);
+            meter = new Meter(reading);
             meterAddress = MeterAddress.Split(':').Reverse().Select(b => Convert.ToByte(b, 16)).ToArray();
             int fd = posix_openpt(OpenFlags);
             if (fd < 0 || grantpt(fd) != 0 || unlockpt(fd) != 0)
@@ -85,11 +86,6 @@ namespace EN6Dongle
             new Thread(Write) { IsBackground = true }.Start();
             notifier = new Timer(_ => Notify(), null, 500, 500);
         }
-
-        /// <summary>
-        /// The meter on the other end of the link
-        /// </summary>
-        public Meter Meter { get; }
 
         /// <summary>
         /// Drops the link as a meter out of range would.
@@ -242,7 +238,7 @@ namespace EN6Dongle
                     }
                     else if (handle == writeHandle)
                     {
-                        Meter.Command(value);
+                        meter.Command(value);
                         Send(0x0513, 0x00, 0x00, 0x00, 0x00);
                     }
                     else // an error response to a write request: invalid handle
@@ -271,7 +267,7 @@ namespace EN6Dongle
                 // A meter whose notifications are not read yet sends no more of them.
                 if (!linked || !notify || events.Count > 0)
                     return;
-                byte[] frame = Meter.Frame();
+                byte[] frame = meter.Frame();
                 List<byte> data = new List<byte> { 0x00, 0x00, (byte)(frame.Length + 2), (byte)NotifyHandle, NotifyHandle >> 8 };
                 data.AddRange(frame);
                 Send(0x051B, 0x00, data.ToArray());
