@@ -21,6 +21,10 @@ namespace EN6Dongle
         private readonly byte[] digits = new byte[5];
         private readonly byte pointCode;
         private readonly bool negative;
+        /// <summary>
+        /// Whether the display is held (switched by the HOLD command)
+        /// </summary>
+        private bool hold;
 
         /// <summary>
         /// Takes a reading such as "12.345" or "-0.5": at most five digits with one to four decimals.
@@ -43,11 +47,6 @@ namespace EN6Dongle
         }
 
         /// <summary>
-        /// Whether the display is held (switched by the HOLD command)
-        /// </summary>
-        public bool Hold { get; set; }
-
-        /// <summary>
         /// One frame: D5 F0, the payload length high byte first, the 11-byte payload, 0D.
         /// </summary>
         public byte[] Frame()
@@ -57,7 +56,7 @@ namespace EN6Dongle
             frame.Add(pointCode);
             frame.Add(UnitV);
             frame.Add(NoPrefix);
-            frame.Add((byte)((negative ? FlagNegative : 0) | (Hold ? FlagHold : 0)));
+            frame.Add((byte)((negative ? FlagNegative : 0) | (hold ? FlagHold : 0)));
             frame.Add(FlagsDCAuto);
             frame.Add(0x0D);
             return frame.ToArray();
@@ -70,7 +69,7 @@ namespace EN6Dongle
         public void Command(byte[] bytes)
         {
             if (bytes.Length == 5 && bytes[0] == 0xD5 && bytes[1] == 0xFC && bytes[2] == 0x90 && bytes[4] == 0xD5)
-                Hold = !Hold;
+                hold = !hold;
         }
     }
 }
