@@ -57,7 +57,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ANegativeLengthOrAWrongTerminatorThrowsTheBufferAway()
+        public void ANegativeLengthOrAWrongTerminatorIsSkipped()
         {
             byte[] badEnd = Reading();
             badEnd[badEnd.Length - 1] = 0x0E;

@@ -124,10 +124,11 @@ namespace DT_987BTAnalysis
                 int Count = BitConverter.ToInt16(data, 0);
 
                 // A length with the top bit set reads as negative and cannot be a real frame, so
-                // everything buffered is thrown away.
-                if (Count < 0)          //資料長度不正確清空Buffer資料
+                // its first byte is dropped and the next header is looked for.
+                if (Count < 0)          //資料長度不正確
                 {
-                    buffer.Clear();
+                    buffer.RemoveAt(0);
+                    ProcessData();
                     return;
                 }
 
@@ -151,9 +152,9 @@ namespace DT_987BTAnalysis
                     }
                     else
                     {
-                        // On a bad terminator everything is cleared. The recursive call then finds
-                        // an empty buffer and returns.
-                        buffer.Clear();
+                        // On a bad terminator the first byte is dropped. The recursive call then
+                        // looks for the next header.
+                        buffer.RemoveAt(0);
                         ProcessData();          //嘗試再處理資料
                     }
                 }
