@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using DT_987BTAnalysis;
 using EN6Dongle;
@@ -44,12 +45,13 @@ namespace Tests
         }
 
         /// <summary>
-        /// Waits for the next event of the given ones and returns it.
+        /// Waits, for a time-out at the most, for the next event of the given ones and returns it.
         /// </summary>
         Tuple<BlueCmdCode, byte> Wait(params BlueCmdCode[] codes)
         {
             Tuple<BlueCmdCode, byte> next;
-            while (events.TryTake(out next, TimeOut))
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.Elapsed < TimeOut && events.TryTake(out next, TimeOut))
             {
                 if (Array.IndexOf(codes, next.Item1) >= 0)
                     return next;
@@ -60,7 +62,8 @@ namespace Tests
         DT_987Data WaitReading(string hold)
         {
             DT_987Data reading;
-            while (readings.TryTake(out reading, TimeOut))
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.Elapsed < TimeOut && readings.TryTake(out reading, TimeOut))
             {
                 if (reading.Hold == hold)
                     return reading;

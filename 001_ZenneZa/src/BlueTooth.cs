@@ -16,9 +16,9 @@ namespace ZenneZa
     {
         /// <summary>
         /// Starts as the registry matches for vid and pid; InitPort replaces it with only the names
-        /// also present on the machine, so it is null until InitPort runs.
+        /// also present on the machine, so it is empty until InitPort runs.
         /// </summary>
-        private List<string> comList;
+        private List<string> comList = new List<string>();
         /// <summary>
         /// USBMonitor Class
         /// </summary>
@@ -27,6 +27,10 @@ namespace ZenneZa
         /// Communication port object
         /// </summary>
         private SerialPort port;
+        /// <summary>
+        /// Bytes read that do not make a whole frame yet
+        /// </summary>
+        private List<byte> received = new List<byte>();
         /// <summary>
         /// Data change event
         /// </summary>
@@ -283,17 +287,30 @@ namespace ZenneZa
             }
         }
         /// <summary>
-        /// Each read is parsed as exactly one frame; a frame split across two reads, or two frames
-        /// in one read, is taken as a single buffer.
+        /// Splits what is read into frames (type, event code, DataLength, then DataLength bytes)
+        /// and parses each one; the start of a frame waits in received for the rest of it.
         /// </summary>
         private void port_DataReceived(object sender, SerialDataReceivedEventArgs
             e)
         {
-            int n = port.BytesToRead; //Number of bytes waiting on the serial port
-            byte[] buf = new byte[n];//new an empty array of bytes 
-            port.Read(buf, 0, n);
-            if (buf.Length > 0)
+            byte[] buf;
+            try
             {
+                int n = port.BytesToRead; //Number of bytes waiting on the serial port
+                buf = new byte[n];//new an empty array of bytes 
+                port.Read(buf, 0, n);
+            }
+            catch (Exception ex)
+            {
+                // The port was closed while this read waited: nothing is left to parse.
+                Trace.WriteLine("BlueTooth:port_DataReceived Error:" + ex.Message + "\tstatus:true");
+                return;
+            }
+            received.AddRange(buf);
+            while (received.Count >= 3 && received.Count >= 3 + received[2])
+            {
+                buf = received.GetRange(0, 3 + received[2]).ToArray();
+                received.RemoveRange(0, buf.Length);
                 BlueToothBaseObjcs bt = new BlueToothBaseObjcs(buf);
                 byte[] tembuf = bt.Data;
 

@@ -153,7 +153,7 @@ namespace ZenneZa
             //Response to write the event
             else if (Event == BlueCmdCode.FindInfoRsp && Status == 0x00)
             {
-                if (Data != null && Data.Length > 8)
+                if (Data != null && Data.Length >= 8)
                 {
                     // Entries are 4 bytes of handle then 16-bit UUID, starting at payload offset
                     // 4; the last 0xFFF1 entry found wins.

@@ -62,12 +62,17 @@ namespace ZenneZa
                                     //Add to the result queue
                                     ComList.Add((string)rkDd.GetValue("PortName"));
                                     Trace.WriteLine("Tools:44 lines,PortName:" + (string)rkDd.GetValue("PortName") + "\tStatus:true");
+                                    rkDd.Close();
                                 }
 
+                                rkDP.Close();
                             }
+                            rk2_4.Close();
                         }
                     }
+                    rk3.Close();
                 }
+                rk2.Close();
             }
             catch (Exception ex)
             {

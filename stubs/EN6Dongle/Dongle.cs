@@ -26,17 +26,15 @@ namespace EN6Dongle
         static extern int unlockpt(int fd);
         [DllImport("libc")]
         static extern IntPtr ptsname(int fd);
-        [DllImport("libc")]
-        static extern int ioctl(int fd, ulong request, out int count);
 
         /// <summary>
         /// open flags O_RDWR | O_NOCTTY (the same on x86 and Arm Linux)
         /// </summary>
         const int OpenFlags = 0x0002 | 0x0100;
         /// <summary>
-        /// ioctl request for the bytes waiting to be read (the same on x86 and Arm Linux)
+        /// The bytes that the dongle's 115200-baud line carries in about a millisecond
         /// </summary>
-        const ulong FIONREAD = 0x541B;
+        const int LineBytes = 11;
         /// <summary>
         /// The meter's address as BlueTooth shows it, and the value handle of its notifications,
         /// whose configuration descriptor is the handle after it.
@@ -149,8 +147,8 @@ namespace EN6Dongle
         }
 
         /// <summary>
-        /// Writes one event at a time, about 50 ms apart and once the one before is read (for at
-        /// most a second), as BlueTooth parses each read as one frame.
+        /// Writes the events at the pace of the dongle's line, so that a read may hold part of an
+        /// event, or the end of one and the start of the next.
         /// </summary>
         private void Write()
         {
@@ -158,14 +156,11 @@ namespace EN6Dongle
             {
                 foreach (byte[] frame in events.GetConsumingEnumerable())
                 {
-                    master.Write(frame, 0, frame.Length);
-                    int unread = frame.Length;
-                    for (int waited = 0; unread > 0 && waited < 1000; waited += 10)
+                    for (int i = 0; i < frame.Length; i += LineBytes)
                     {
-                        Thread.Sleep(10);
-                        ioctl((int)device.DangerousGetHandle(), FIONREAD, out unread);
+                        master.Write(frame, i, Math.Min(LineBytes, frame.Length - i));
+                        Thread.Sleep(1);
                     }
-                    Thread.Sleep(50);
                 }
             }
             catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
@@ -264,7 +259,7 @@ namespace EN6Dongle
         {
             lock (events)
             {
-                // A meter whose notifications are not read yet sends no more of them.
+                // A meter whose notifications are still queued sends no more of them.
                 if (!linked || !notify || events.Count > 0)
                     return;
                 byte[] frame = meter.Frame();
