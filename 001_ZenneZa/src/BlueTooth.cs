@@ -302,7 +302,7 @@ namespace ZenneZa
             }
             catch (Exception ex)
             {
-                // The port was closed while this read waited: nothing is left to parse.
+                // The port was closed before or during this read: nothing is left to parse.
                 Trace.WriteLine("BlueTooth:port_DataReceived Error:" + ex.Message + "\tstatus:true");
                 return;
             }
