@@ -141,13 +141,13 @@ namespace DT_987BTAnalysis
                     // length or the sync was wrong.
                     if (buffer[Count + 3 + 1] == 0x0d)       //資料長度正確
                     {
-                        byte[] data2 = new byte[Count];
-                        buffer.CopyTo(4, data2, 0, data2.Length);
+                        byte[] payload = new byte[Count];
+                        buffer.CopyTo(4, payload, 0, payload.Length);
                         // Only this frame is removed; the bytes after it are processed next.
                         buffer.RemoveRange(0, Count + 5);
-                        DT_987Data s = new DT_987Data(data2);
+                        DT_987Data reading = new DT_987Data(payload);
                         if (DataChange != null)
-                            DataChange(s);
+                            DataChange(reading);
                         ProcessData();
                     }
                     else

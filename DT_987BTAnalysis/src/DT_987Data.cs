@@ -187,10 +187,10 @@ namespace DT_987BTAnalysis
             // bare number.
             stall = (Stalls)buffer[0];
             buffer.RemoveAt(0);
-            byte[] bytes2 = new byte[5];
+            byte[] digits = new byte[5];
             // Copies the five digit codes out. After the removals below, buffer[0] is the point
             // code, [1] the unit, [2] the prefix, and [3] and [4] the flags.
-            buffer.CopyTo(0, bytes2, 0, 5);
+            buffer.CopyTo(0, digits, 0, 5);
             buffer.RemoveRange(0, 5);
 
             // getUnit also sets IsBeep, so it must be called before IsBeep is read.
@@ -209,7 +209,7 @@ namespace DT_987BTAnalysis
             #region // 數值資料
             // getReturnData may clear Hires on the capacitance and frequency dial positions before
             // it formats the value.
-            DataValue = getReturnData(getValue(bytes2), buffer[0]);
+            DataValue = getReturnData(getValue(digits), buffer[0]);
 
             boolNegative();
 

@@ -43,7 +43,7 @@ namespace ZenneZa
         /// Equipment status modification event (connection initialization ...)
         /// </summary>
         public event BLEEventHandler EventChanged;
-        #region delgate emvet
+        #region delegate event
         /// <summary>
         /// Equipment data notification event
         /// </summary>
@@ -104,7 +104,7 @@ namespace ZenneZa
         /// Remembered by ConnectDev so a link dropped without DisConnectDev is reconnected to the
         /// same address.
         /// </summary>
-        private string conncetAddress;
+        private string connectAddress;
         /// <summary>
         /// User Disconnect
         /// </summary>
@@ -222,11 +222,11 @@ namespace ZenneZa
                     // just its first two digits.
                     if (Regex.IsMatch(strs[i], reg, RegexOptions.IgnoreCase))
                     {
-                        string temocom = Regex.Match(strs[i], reg, RegexOptions.IgnoreCase).Value;
+                        string portName = Regex.Match(strs[i], reg, RegexOptions.IgnoreCase).Value;
                         // The Trim result is discarded, but the pattern cannot capture brackets,
                         // so the stored name is unaffected.
-                        temocom.Trim('(', ')');
-                        strs[i] = temocom;
+                        portName.Trim('(', ')');
+                        strs[i] = portName;
                     }
                 }
                 for (var i = 0; i < strs.Length; i++)
@@ -393,12 +393,12 @@ namespace ZenneZa
                             isConnect = false;
                             // Reconnects only after a drop the user did not ask for; DisConnectDev
                             // sets userdis, and ConnectDev clears it.
-                            if (conncetAddress != null && conncetAddress != "" &&
+                            if (connectAddress != null && connectAddress != "" &&
                                 !userdis) //If the disconnection device is not connected to the user
                             {
                                 if (isdebug)
                                     Console.WriteLine("设备重连");
-                                ConnectDev(conncetAddress);
+                                ConnectDev(connectAddress);
                             }
                         }
                         break;
@@ -491,7 +491,7 @@ namespace ZenneZa
         public void ConnectDev(string address)
         {
             userdis = false;
-            conncetAddress = address;
+            connectAddress = address;
             // Discovery is stopped first and given 100 ms before the connect frame is sent.
             if (isDiscovery)//Whether in the search for equipment
             {

@@ -85,15 +85,15 @@ namespace ZenneZa
                 // Devices shorter than 14 bytes keep DevName and DevAddress null.
                 if (bytes.Length < 14)
                     return;
-                byte[] temBytes = new byte[6];
+                byte[] addressBytes = new byte[6];
                 // The six address bytes start at index 8.
-                Array.Copy(bytes, 8, temBytes, 0, temBytes.Length);
+                Array.Copy(bytes, 8, addressBytes, 0, addressBytes.Length);
                 int Offset = 0; ;
                 //Whether set to 0x04 (BLE devices will return a scan event when the response event)
                 if (bytes[6] == 0x04)
                 {
                     //Set 0x09 begins to extract the device name 6 bytes equipped with more 2 bytes
-                    Offset = temBytes.Length + 8 + 2;
+                    Offset = addressBytes.Length + 8 + 2;
                 }
                 else
                 {
@@ -117,15 +117,15 @@ namespace ZenneZa
                             // The length byte includes one more byte than the name, and the name
                             // starts two bytes after the length byte; e.g. len 5 reads 4 bytes
                             // from Offset + 2.
-                            byte[] temname = new byte[len - 1];
-                            Array.Copy(bytes, (Offset + 2), temname, 0, temname.Length);
+                            byte[] nameBytes = new byte[len - 1];
+                            Array.Copy(bytes, (Offset + 2), nameBytes, 0, nameBytes.Length);
                             //Convert ASCII to a string device name
-                            DevName = System.Text.Encoding.ASCII.GetString(temname);
-                            //Address inversion teMbytes array 
-                            System.Array.Reverse(temBytes);
+                            DevName = System.Text.Encoding.ASCII.GetString(nameBytes);
+                            //Address inversion addressBytes array 
+                            System.Array.Reverse(addressBytes);
                             //Inversion of the byte array address into a string address     
                             DevAddress
-                                = Tools.ByteToHex(temBytes, ":");
+                                = Tools.ByteToHex(addressBytes, ":");
                             // Drops the trailing ':' added after the last byte, giving
                             // "AA:BB:..:FF" in reverse byte order.
                             DevAddress = DevAddress.Substring(0, DevAddress.Length - 1);
@@ -159,11 +159,11 @@ namespace ZenneZa
                     // 4; the last 0xFFF1 entry found wins.
                     for (int i = 4; i + 4 <= Data.Length; i += 4)
                     {
-                        UInt16 temHandle = (BitConverter.ToUInt16(Data, i));
-                        int temUUID = BitConverter.ToUInt16(Data, i + 2);
-                        if (temUUID == 0xFFF1)
+                        UInt16 handle = (BitConverter.ToUInt16(Data, i));
+                        int uuid = BitConverter.ToUInt16(Data, i + 2);
+                        if (uuid == 0xFFF1)
                         {
-                            writeHandle = temHandle;
+                            writeHandle = handle;
                         }
                     }
                 }

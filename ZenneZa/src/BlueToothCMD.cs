@@ -73,7 +73,7 @@ namespace ZenneZa
         /// <returns></returns>
         public static byte[] Connect(string address)
         {
-            string tem = "";
+            string reversedAddress = "";
             if (address != null && address != "")
             {
                 string[] strs = address.Split(':');
@@ -82,9 +82,9 @@ namespace ZenneZa
                 // matching the parser's reversal.
                 for (var i = strs.Length - 1; i >= 0; i--)
                 {
-                    tem += strs[i];
+                    reversedAddress += strs[i];
                 }
-                string msg = "01 09 FE 09 00 00 00 " + tem;
+                string msg = "01 09 FE 09 00 00 00 " + reversedAddress;
                 return hexTobyte(msg);
             }
             return null;

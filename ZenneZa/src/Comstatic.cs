@@ -44,39 +44,39 @@ namespace ZenneZa
                     //The key was opened; enumerate its values until no more items are left
                     int i = 0;
                     int NameMax = 0xff;
-                    int DataMax = 0x103;
+                    int ERROR_NO_MORE_ITEMS = 0x103;
 
                     // The buffers are filled with spaces because VBByRefStr sets each returned
                     // string to the buffer's length.
-                    String SubKeyValue = "".PadRight(0xff, ' ');
-                    int vSize = 0xff;
+                    String SubKeyValue = "".PadRight(NameMax, ' ');
+                    int vSize = NameMax;
                     int tSubSize = 0xff;
                     string SubKeyData = "".PadRight(0xff, ' ');
                     // Enumeration stops when RegEnumValue returns 0x103; any other error code
                     // keeps the loop going.
-                    while (RegEnumValue(hKey, i, ref SubKeyValue, ref vSize, 0, 0, ref SubKeyData, ref tSubSize) != DataMax)
+                    while (RegEnumValue(hKey, i, ref SubKeyValue, ref vSize, 0, 0, ref SubKeyData, ref tSubSize) != ERROR_NO_MORE_ITEMS)
                     {
                         if (tSubSize > 0)
                         {
                             //Because the end of which gets a \ 0, you need to remove
                             if (SubKeyData[tSubSize - 1] == '\0') tSubSize--;
-                            string temData = SubKeyData.Substring(0, tSubSize);
+                            string portName = SubKeyData.Substring(0, tSubSize);
                             //Regular(
                             String reg = @"COM[1-9][0-9]{0,2}";
-                            if (Regex.IsMatch(temData, reg, RegexOptions.IgnoreCase))
+                            if (Regex.IsMatch(portName, reg, RegexOptions.IgnoreCase))
                             {
-                                temData = Regex.Match(temData, reg, RegexOptions.IgnoreCase).Value;
-                                Trace.WriteLine("Comstatic:54 lines,temocom:" + temData + "\tstatus:true");
+                                portName = Regex.Match(portName, reg, RegexOptions.IgnoreCase).Value;
+                                Trace.WriteLine("Comstatic:54 lines,temocom:" + portName + "\tstatus:true");
                                 //Remove the bracket
-                                temData = temData.Trim('(', ')');
+                                portName = portName.Trim('(', ')');
                                 //Add serial port to the list collection
-                                ListPorts.Add(temData);
+                                ListPorts.Add(portName);
                             }
                         }
                         //Prepare the next enumeration loop assignment
                         i++;
                         SubKeyValue = "".PadRight(NameMax, ' ');
-                        vSize = 0xff;
+                        vSize = NameMax;
                         // Sizes are reset each pass because the call overwrites them with the
                         // returned lengths.
                         tSubSize = 0xff;

@@ -31,48 +31,48 @@ namespace ZenneZa
                 Trace.WriteLine("Tools:18 lines, Get VID_PID:" + pattern + "\tStatus:true");
                 Regex _rx = new Regex(pattern, RegexOptions.IgnoreCase); //Regular Express
 
-                RegistryKey rk1 = Registry.LocalMachine;
-                Trace.WriteLine("Tools:24 lines,RegistryKey_rk1:" + rk1.Name + "\tStatus:true");
-                RegistryKey rk2 = rk1.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");//open a command key Enum，get command under the sub key
+                RegistryKey localMachine = Registry.LocalMachine;
+                Trace.WriteLine("Tools:24 lines,RegistryKey_rk1:" + localMachine.Name + "\tStatus:true");
+                RegistryKey enumKey = localMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");//open a command key Enum，get command under the sub key
 
-                Trace.WriteLine("Tools:26 lines,RegistryKey_rk2:" + rk2.Name + "\tStatus:true");
-                foreach (string sSubKeyName in rk2.GetSubKeyNames()) //Each check Enum command sub-key name
+                Trace.WriteLine("Tools:26 lines,RegistryKey_rk2:" + enumKey.Name + "\tStatus:true");
+                foreach (string sSubKeyName in enumKey.GetSubKeyNames()) //Each check Enum command sub-key name
                 {
-                    RegistryKey rk3 = rk2.OpenSubKey(sSubKeyName); //open the Enum key a sub-command, X=USB, ACPI...
+                    RegistryKey busKey = enumKey.OpenSubKey(sSubKeyName); //open the Enum key a sub-command, X=USB, ACPI...
 
                     if (sSubKeyName == "USB")
                         Trace.WriteLine("Tools:31 lines, Find USB:" + sSubKeyName + "\tStatus:true");
-                    foreach (string sSubName2 in rk3.GetSubKeyNames())
+                    foreach (string sSubName2 in busKey.GetSubKeyNames())
                     {
                         if (_rx.Match(sSubName2).Success)//vid & pid in the name of the key, shows the corresponding device
                         {
 
                             Trace.WriteLine("Tools:36 lines,_rx.Match:" + sSubName2 + "\tStatus:true");
-                            RegistryKey rk2_4 = rk3.OpenSubKey(sSubName2);
-                            foreach (string sSubName3 in rk2_4.GetSubKeyNames()) //an actual device following the sub key
+                            RegistryKey deviceKey = busKey.OpenSubKey(sSubName2);
+                            foreach (string sSubName3 in deviceKey.GetSubKeyNames()) //an actual device following the sub key
                             {
                                 Trace.WriteLine("Tools:40 lines,Device Parameters:" + sSubName3 + "\tStatus:true");
                                 //Open device parameter commands
-                                RegistryKey rkDP = rk2_4.OpenSubKey(sSubName3);
+                                RegistryKey instanceKey = deviceKey.OpenSubKey(sSubName3);
                                 //Get the device parameter command under the key object
-                                RegistryKey rkDd = rkDP.OpenSubKey("Device Parameters");
-                                if (rkDd != null)
+                                RegistryKey parametersKey = instanceKey.OpenSubKey("Device Parameters");
+                                if (parametersKey != null)
                                 {
-                                    Trace.WriteLine("Tools:42 lines,Device Parameters:" + rkDd.Name + "\tStatus:true");
+                                    Trace.WriteLine("Tools:42 lines,Device Parameters:" + parametersKey.Name + "\tStatus:true");
                                     //Add to the result queue
-                                    ComList.Add((string)rkDd.GetValue("PortName"));
-                                    Trace.WriteLine("Tools:44 lines,PortName:" + (string)rkDd.GetValue("PortName") + "\tStatus:true");
-                                    rkDd.Close();
+                                    ComList.Add((string)parametersKey.GetValue("PortName"));
+                                    Trace.WriteLine("Tools:44 lines,PortName:" + (string)parametersKey.GetValue("PortName") + "\tStatus:true");
+                                    parametersKey.Close();
                                 }
 
-                                rkDP.Close();
+                                instanceKey.Close();
                             }
-                            rk2_4.Close();
+                            deviceKey.Close();
                         }
                     }
-                    rk3.Close();
+                    busKey.Close();
                 }
-                rk2.Close();
+                enumKey.Close();
             }
             catch (Exception ex)
             {

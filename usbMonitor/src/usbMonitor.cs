@@ -109,13 +109,13 @@ namespace usbMonitor {
                 string antecedentDeviceId = antecedent.Split('=')[1];
 
                 // Dependentの解析
-                string dependentDeviceId = (instance["Dependent"] as string).Replace("\"", string.Empty);
-                string dependent = dependentDeviceId.Split('=')[1];
+                string dependent = (instance["Dependent"] as string).Replace("\"", string.Empty);
+                string dependentDeviceId = dependent.Split('=')[1];
 
-                int[] ids = getVIDPID(dependent);
+                int[] ids = getVIDPID(dependentDeviceId);
 
                 // The array always holds exactly one element.
-                return new USBControllerDevice[] { new USBControllerDevice { Antecedent = antecedentDeviceId, Dependent = dependent, VID = ids[0], PID = ids[1] } };
+                return new USBControllerDevice[] { new USBControllerDevice { Antecedent = antecedentDeviceId, Dependent = dependentDeviceId, VID = ids[0], PID = ids[1] } };
             }
 
             return null;
