@@ -168,8 +168,6 @@ namespace DT_987BTAnalysis
         public byte[] getCommandBytes(Command command)
         {
             {
-                // This array is always replaced by the built list before it is returned.
-                byte[] wData = new byte[5];
                 List<byte> buffer = new List<byte>();
 
                 // Every command is five bytes: 0xD5 0xFC, a command code, an argument, then 0xD5.
@@ -243,8 +241,7 @@ namespace DT_987BTAnalysis
                         break;
                 }
                 buffer.Add(0xd5);
-                wData = buffer.ToArray();
-                return wData;
+                return buffer.ToArray();
             }
         }
 

@@ -312,10 +312,9 @@ namespace ZenneZa
                 buf = received.GetRange(0, 3 + received[2]).ToArray();
                 received.RemoveRange(0, buf.Length);
                 BlueToothBaseObjcs bt = new BlueToothBaseObjcs(buf);
-                byte[] tembuf = bt.Data;
 
                 if (isdebug)
-                    Console.WriteLine(tembuf.Length + "当前事件：" + bt.Event);
+                    Console.WriteLine(bt.Data.Length + "当前事件：" + bt.Event);
                 Trace.WriteLine("BlueTooth：177 lines,Current event: " + bt.Event + "\tstatus:true");
 
                 switch (bt.Event)
@@ -355,8 +354,7 @@ namespace ZenneZa
                                 // DelegateInvoke returns false when no marshalling is needed; only
                                 // then is the handler called directly, so it is never called
                                 // twice.
-                                bool dele = DelegateInvoke(DataChanged, args);
-                                if (!dele)
+                                if (!DelegateInvoke(DataChanged, args))
                                 {
                                     DataChanged(this, bt.DataValue, bt.Handle);
                                 }
@@ -471,9 +469,8 @@ namespace ZenneZa
         {
             // Only targets that implement ISynchronizeInvoke, such as controls, are marshalled;
             // BeginInvoke does not wait, so handlers may run after this method returns.
-            if (deg.Target is ISynchronizeInvoke)
+            if (deg.Target is ISynchronizeInvoke s)
             {
-                ISynchronizeInvoke s = deg.Target as ISynchronizeInvoke;
                 if (s.InvokeRequired)
                 {
                     s.BeginInvoke(deg, args);

@@ -88,7 +88,7 @@ namespace ZenneZa
                 byte[] addressBytes = new byte[6];
                 // The six address bytes start at index 8.
                 Array.Copy(bytes, 8, addressBytes, 0, addressBytes.Length);
-                int Offset = 0; ;
+                int Offset = 0;
                 //Whether set to 0x04 (BLE devices will return a scan event when the response event)
                 if (bytes[6] == 0x04)
                 {
@@ -107,7 +107,7 @@ namespace ZenneZa
                 {
                     //Character offset read the hands of the device name 
 
-                    int len = (int)bytes[Offset];
+                    int len = bytes[Offset];
                     //If the name length is greater than 1 
                     if (len > 0x01)
                     {

@@ -28,7 +28,6 @@ namespace ZenneZa
         /// </summary>
         public static string[] GetSerialPortNames()
         {
-            string[] sPorts=null;
             List<string> ListPorts = new List<string>();
             uint HKEY_LOCAL_MACHINE = 0x80000002;
             int hKey = -1;
@@ -96,11 +95,7 @@ namespace ZenneZa
                     RegCloseKey(hKey);
             }
 
-            if (ListPorts.Count == 0)
-                sPorts = new String[] { };
-            else
-                sPorts = ListPorts.ToArray();
-            return sPorts;
+            return ListPorts.ToArray();
         }
     }
 }

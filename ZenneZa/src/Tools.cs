@@ -61,7 +61,7 @@ namespace ZenneZa
                                     Trace.WriteLine("Tools:42 lines,Device Parameters:" + parametersKey.Name + "\tStatus:true");
                                     //Add to the result queue
                                     ComList.Add((string)parametersKey.GetValue("PortName"));
-                                    Trace.WriteLine("Tools:44 lines,PortName:" + (string)parametersKey.GetValue("PortName") + "\tStatus:true");
+                                    Trace.WriteLine("Tools:44 lines,PortName:" + parametersKey.GetValue("PortName") + "\tStatus:true");
                                     parametersKey.Close();
                                 }
 

@@ -42,7 +42,7 @@ namespace usbMonitor {
                     insertWatcher = new ManagementEventWatcher(scope, insertQuery);
                     // The watcher only starts after the handler is attached, so no early event is
                     // missed.
-                    insertWatcher.EventArrived += new EventArrivedEventHandler(usbInsertHandler);
+                    insertWatcher.EventArrived += usbInsertHandler;
                     insertWatcher.Start();
                 }
 
@@ -53,7 +53,7 @@ namespace usbMonitor {
                         "TargetInstance isa 'Win32_USBControllerDevice'");
                     // イベントウオッチャを作成、ハンドラを設定して開始
                     removeWatcher = new ManagementEventWatcher(scope, removeQuery);
-                    removeWatcher.EventArrived += new EventArrivedEventHandler(usbRemoveHandler);
+                    removeWatcher.EventArrived += usbRemoveHandler;
                     removeWatcher.Start();
                 }
 
@@ -128,8 +128,7 @@ namespace usbMonitor {
             // If no part contains "VID", both entries stay 0.
             int[] ids = new int[2];
 
-            char[] splitChars = { '\\' };
-            string[] splitStrs = s.Split(splitChars);
+            string[] splitStrs = s.Split('\\');
 
             for (int i = 0; i < splitStrs.Length; i++) {
                 // splitStrs is replaced by the '&' parts inside the loop, so the outer scan then
